@@ -459,7 +459,7 @@ namespace UCH
                         // than five in total the loop ends and the UI shows disconnected.
                         cmd_failcount++;
                         InvokeOnMainThread(delegate {
-                            labeltransmit.StringValue = "Failed: " + cmd_failcount.ToString();
+                            labelfail.StringValue = "Failed: " + cmd_failcount.ToString();
                         });
                         if(cmd_failcount > 5)
                         {
