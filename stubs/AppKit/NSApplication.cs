@@ -44,7 +44,6 @@ namespace AppKit
             {
                 var id = (string)element.Attribute("id");
                 var cell = element.Elements().FirstOrDefault(child => (string)child.Attribute("key") == "cell");
-                var customClass = (string)element.Attribute("customClass");
                 switch (element.Name.LocalName)
                 {
                     case "application":
@@ -71,6 +70,7 @@ namespace AppKit
                         controls.Add(id);
                         break;
                     default:
+                        var customClass = (string)element.Attribute("customClass");
                         if (customClass != null)
                         {
                             var type = Assembly.GetEntryAssembly().GetTypes().First(candidate => candidate.GetCustomAttribute<RegisterAttribute>()?.Name == customClass);
