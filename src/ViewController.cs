@@ -323,10 +323,11 @@ namespace UCH
                 USB6.Title = name_p6.StringValue;
             }
             catch { };
-            // The port is created with only the baud rate set; the name is set only when a
-            // matching device is found, and the port is opened on the poll thread.
+            // The port is created with the baud rate and a one-second read timeout set; the name is
+            // set only when a matching device is found, and the port is opened on the poll thread.
             _serialPort = new SerialPort();
             _serialPort.BaudRate = 9600;
+            _serialPort.ReadTimeout = 1000;
             foreach (var port in SerialPort.GetPortNames())
             {
                 // Only serial port names containing "UCH" are taken; the text after the first '-'
@@ -371,7 +372,15 @@ namespace UCH
         private void CheckUpdate()
         {
             bool login = false;
-            _serialPort.Open();
+            try
+            {
+                _serialPort.Open();
+            }
+            catch
+            {
+                // A port that is busy or cannot be opened leaves the hub disconnected.
+                return;
+            }
             // "P#" is the handshake; any reply without "UCH_OK", including the "0" returned on
             // error, leaves the loop unentered.
             if (CommandString("P#").Contains("UCH_OK"))
@@ -424,9 +433,13 @@ namespace UCH
                         USB6.State = U6 ? NSCellStateValue.On : NSCellStateValue.Off;
 
                         // This command is sent from the main-thread delegate, so the UI waits for
-                        // the firmware reply, up to the semaphore and read timeouts.
+                        // the firmware reply, up to the semaphore and read timeouts; a reply with no
+                        // ':', such as the "0" returned on error, leaves the firmware unshown.
                         string[] arr2 = CommandString("PV").Split(':');
-                        firmwarelabel.StringValue = "Firmware:" + arr2[1];
+                        if (arr2.Length > 1)
+                        {
+                            firmwarelabel.StringValue = "Firmware:" + arr2[1];
+                        }
                     });
                 }
                 while (login)
@@ -472,6 +485,8 @@ namespace UCH
                     Thread.Sleep(500);
                 }
             }
+            // The port is closed when the handshake fails or polling ends, so the device is free.
+            _serialPort.Close();
         }
 
         private void disconnect()
@@ -542,9 +557,12 @@ namespace UCH
             bool entered = false;
             try
             {
-                // If the wait times out after 1.5 s, the command is still sent without holding the
-                // gate.
+                // If the wait times out after 1.5 s, the command is not sent and "0" is returned.
                 entered = _sem.Wait(1500);
+                if (!entered)
+                {
+                    return "0";
+                }
                 // Stale bytes are cleared first so the next line read belongs to this command.
                 _serialPort.DiscardInBuffer();
                 _serialPort.DiscardOutBuffer();

@@ -1,5 +1,6 @@
 // Stand-in for the USB Control Hub: answers the hub's serial commands on a pseudo-terminal linked
-// as /dev/ttyUSB.UCH-SERIAL. When its standard input ends, the hub is unplugged.
+// as /dev/ttyUSB.UCH-SERIAL. A typed line "drop COMMAND" loses the hub's next reply to that command;
+// when its standard input ends, the hub is unplugged.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -22,6 +23,7 @@ namespace UchDevice
         static char[] ports;
         static bool led;
         static string startupConfig;
+        static volatile string dropped;
 
         [DllImport("libc")]
         static extern int posix_openpt(int flags);
@@ -64,8 +66,13 @@ namespace UchDevice
             File.Delete(link);
             symlink(farEnd, link);
             new Thread(() => Serve(line)) { IsBackground = true }.Start();
-            while (Console.ReadLine() != null)
+            string typed;
+            while ((typed = Console.ReadLine()) != null)
             {
+                if (typed.StartsWith("drop "))
+                {
+                    dropped = typed.Substring(5);
+                }
             }
             File.Delete(link);
         }
@@ -90,7 +97,13 @@ namespace UchDevice
                     var text = command.ToString().TrimEnd('\r');
                     command.Clear();
                     var reply = Answer(text);
-                    Console.WriteLine(text + " -> " + reply);
+                    var lost = text == dropped;
+                    Console.WriteLine(text + " -> " + reply + (lost ? " (dropped)" : ""));
+                    if (lost)
+                    {
+                        dropped = null;
+                        continue;
+                    }
                     var bytes = Encoding.ASCII.GetBytes(reply + "\n");
                     write(line, bytes, (IntPtr)bytes.Length);
                 }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -39,6 +40,29 @@ namespace UCH.Tests
                 program.Show("labelinfo: Discovered Device:0001 (blue)", "seriallabel: Serial ID:0001", "labelstatus: Connected", "statusimage: NSStatusAvailable",
                     "USB1: USB 1 [on]", "USB2: USB 2 [off]", "USB3: USB 3 [on]", "USB4: USB 4 [on]", "USB5: USB 5 [off]", "USB6: USB 6 [off]", "firmwarelabel: Firmware:1.0");
             }
+            // A lost firmware reply leaves the firmware unshown, and the hub is still polled.
+            using (var hub = Running.Hub("0001"))
+            {
+                hub.Type("drop PV");
+                using (var program = Running.Program())
+                {
+                    program.Show("labelstatus: Connected", "firmwarelabel: ", "labelreceived: Received: 1");
+                }
+            }
+            // A hub's link left behind with nothing at its end cannot be opened; the program stays up.
+            File.CreateSymbolicLink("/dev/ttyUSB.UCH-0002", "/dev/ttyUSB.UCH-gone");
+            try
+            {
+                using (var program = Running.Program())
+                {
+                    program.Show("labelinfo: Discovered Device:0002 (blue)", "labelstatus: Disconnected");
+                    Assert.Equal(0, program.Close());
+                }
+            }
+            finally
+            {
+                File.Delete("/dev/ttyUSB.UCH-0002");
+            }
         }
 
         [Fact]
@@ -48,6 +72,9 @@ namespace UCH.Tests
             using (var program = Running.Program())
             {
                 program.Show("labelvoltage: USB Vbus [Normal] 5.02V", "labeltransmit: Sent: 3", "labelreceived: Received: 3");
+                // A lost status reply counts as one failure, and polling goes on.
+                hub.Type("drop PA");
+                program.Show("labelfail: Failed: 1");
             }
             using (var hub = Running.Hub("0001 4.2"))
             using (var program = Running.Program())
