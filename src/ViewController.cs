@@ -335,7 +335,6 @@ namespace UCH
                 if (port.Contains("UCH"))
                 {
                     _serialPort.PortName = port;
-                    port.Split('-');
                     // A name with no '-' throws here, since index 1 then does not exist.
                     labelinfo.StringValue = "Discovered Device:" + port.Split('-')[1];
                     seriallabel.StringValue = "Serial ID:" + port.Split('-')[1];
@@ -386,8 +385,6 @@ namespace UCH
             if (CommandString("P#").Contains("UCH_OK"))
             {
                 login = true;
-                InvokeOnMainThread(delegate {
-                });
             }
             else
             {
