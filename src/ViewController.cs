@@ -166,7 +166,7 @@ namespace UCH
         {
             // Builds one digit per port in port order, e.g. ports 1 and 3 ticked gives
             // "PE:101000".
-            CommandString("PE:" + Convert.ToInt16(sel_p1.State == NSCellStateValue.On).ToString() + Convert.ToInt16(sel_p2.State == NSCellStateValue.On).ToString() + Convert.ToInt16(sel_p3.State == NSCellStateValue.On).ToString() + Convert.ToInt16(sel_p4.State == NSCellStateValue.On).ToString() + Convert.ToInt16(sel_p5.State == NSCellStateValue.On).ToString() + Convert.ToInt16(sel_p6.State == NSCellStateValue.On).ToString());
+            CommandString("PE:" + Convert.ToInt16(sel_p1.State == NSCellStateValue.On) + Convert.ToInt16(sel_p2.State == NSCellStateValue.On) + Convert.ToInt16(sel_p3.State == NSCellStateValue.On) + Convert.ToInt16(sel_p4.State == NSCellStateValue.On) + Convert.ToInt16(sel_p5.State == NSCellStateValue.On) + Convert.ToInt16(sel_p6.State == NSCellStateValue.On));
             NSAlert alert = new NSAlert { AlertStyle = NSAlertStyle.Informational, InformativeText = "USB Control Hub", MessageText = "Power startup config stored in memory" };
             alert.RunModal();
         }
@@ -416,12 +416,12 @@ namespace UCH
                         USB5.State = NSCellStateValue.On;
                         USB1.State = NSCellStateValue.On;
                         // Only the character '1' counts as on; any other character reads as off.
-                        U1 = String.Equals(charPower[0].ToString(), "1", StringComparison.Ordinal) ? true : false;
-                        U2 = String.Equals(charPower[1].ToString(), "1", StringComparison.Ordinal) ? true : false;
-                        U3 = String.Equals(charPower[2].ToString(), "1", StringComparison.Ordinal) ? true : false;
-                        U4 = String.Equals(charPower[3].ToString(), "1", StringComparison.Ordinal) ? true : false;
-                        U5 = String.Equals(charPower[4].ToString(), "1", StringComparison.Ordinal) ? true : false;
-                        U6 = String.Equals(charPower[5].ToString(), "1", StringComparison.Ordinal) ? true : false;
+                        U1 = String.Equals(charPower[0].ToString(), "1", StringComparison.Ordinal);
+                        U2 = String.Equals(charPower[1].ToString(), "1", StringComparison.Ordinal);
+                        U3 = String.Equals(charPower[2].ToString(), "1", StringComparison.Ordinal);
+                        U4 = String.Equals(charPower[3].ToString(), "1", StringComparison.Ordinal);
+                        U5 = String.Equals(charPower[4].ToString(), "1", StringComparison.Ordinal);
+                        U6 = String.Equals(charPower[5].ToString(), "1", StringComparison.Ordinal);
                         USB1.State = U1 ? NSCellStateValue.On : NSCellStateValue.Off;
                         USB2.State = U2 ? NSCellStateValue.On : NSCellStateValue.Off;
                         USB3.State = U3 ? NSCellStateValue.On : NSCellStateValue.Off;
@@ -566,8 +566,7 @@ namespace UCH
                 _serialPort.WriteLine(command);
                 // Reads exactly one reply line per command; ReadLine blocks until a newline
                 // arrives or the port's read timeout expires.
-                var result = _serialPort.ReadLine();
-                return result;
+                return _serialPort.ReadLine();
             }
             catch
             {
