@@ -432,10 +432,10 @@ namespace UCH
                         // This command is sent from the main-thread delegate, so the UI waits for
                         // the firmware reply, up to the semaphore and read timeouts; a reply with no
                         // ':', such as the "0" returned on error, leaves the firmware unshown.
-                        string[] arr2 = CommandString("PV").Split(':');
-                        if (arr2.Length > 1)
+                        string[] firmwareFields = CommandString("PV").Split(':');
+                        if (firmwareFields.Length > 1)
                         {
-                            firmwarelabel.StringValue = "Firmware:" + arr2[1];
+                            firmwarelabel.StringValue = "Firmware:" + firmwareFields[1];
                         }
                     });
                 }
